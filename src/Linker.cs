@@ -431,7 +431,7 @@ namespace WindowsService3
                         }
                     }
                     parentGW.NewMsg(0, "Ok: " + CommonParrents);
-                    string Pathss = CommonParrents.Substring(2);
+                    string Pathss = CommonParrents.Substring(CommonParrents.IndexOf(':') + 1);
                     return ContornoInicial.NuevaUnionManual(Pathss, Splitted1, Splitted2);
 
                 }

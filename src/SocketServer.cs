@@ -136,17 +136,17 @@ namespace WindowsService3
                         if (new Regex("^GET").IsMatch(dataFromClient))
                         {
 
-                            Byte[] response = Encoding.UTF8.GetBytes("HTTP/1.1 101 Switching Protocols" + Environment.NewLine
-                                + "Connection: Upgrade" + Environment.NewLine
-                                + "Upgrade: websocket" + Environment.NewLine
+                            Byte[] response = Encoding.UTF8.GetBytes("HTTP/1.1 101 Switching Protocols" + "\r\n"
+                                + "Connection: Upgrade" + "\r\n"
+                                + "Upgrade: websocket" + "\r\n"
                                 + "Sec-WebSocket-Accept: " + Convert.ToBase64String(
                                     System.Security.Cryptography.SHA1.Create().ComputeHash(
                                         Encoding.UTF8.GetBytes(
                                             new Regex("Sec-WebSocket-Key: (.*)").Match(dataFromClient).Groups[1].Value.Trim() + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11"
                                             )
                                         )
-                                    ) + Environment.NewLine
-                                + Environment.NewLine);
+                                    ) + "\r\n"
+                                + "\r\n");
 
                             stream.Write(response, 0, response.Length);
                             break;
