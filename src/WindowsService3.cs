@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO.Ports;
 using System.Linq;
 using System.ServiceProcess;
+using System.Text;
 using System.Threading;
 
 namespace WindowsService3
@@ -117,41 +118,53 @@ namespace WindowsService3
 
         /// <summary>
         /// Reads the machine's answers: each ok or error: answers the oldest line sent, and a running
-        /// job sends its next line.
+        /// job sends its next line. A port that fails or ends drops the machine.
         /// </summary>
         private void Escuchar(Maquina m)
         {
             try
             {
-                while (true)
+                byte[] bytes = new byte[256];
+                string recibido = "";
+                int leidos;
+                while ((leidos = m.Puerto.BaseStream.Read(bytes, 0, bytes.Length)) > 0)
                 {
-                    string linea = m.Puerto.ReadLine().Trim();
-                    lock (m.Lock)
+                    recibido += Encoding.ASCII.GetString(bytes, 0, leidos);
+                    for (int fin = recibido.IndexOf('\n'); fin != -1; fin = recibido.IndexOf('\n'))
                     {
-                        string EstadoAnterior = m.Estado;
-                        if (linea.StartsWith("Grbl") && m.Desbloquear)
-                        {
-                            m.Desbloquear = false;
-                            Enviar(m, "$X", false);
-                        }
-                        else if ((linea.StartsWith("ok") || linea.StartsWith("error:")) && m.Pendientes.Count > 0)
-                        {
-                            if (m.Pendientes.Dequeue())
-                            {
-                                m.LineasHechas++;
-                            }
-                            if (m.Estado == "Run")
-                            {
-                                Siguiente(m);
-                            }
-                            Informar(m, m.Estado != EstadoAnterior);
-                        }
+                        Atender(m, recibido.Substring(0, fin).Trim());
+                        recibido = recibido.Substring(fin + 1);
                     }
                 }
             }
             catch
             {
-                Quitar(m);
+            }
+            Quitar(m);
+        }
+
+        private void Atender(Maquina m, string linea)
+        {
+            lock (m.Lock)
+            {
+                string EstadoAnterior = m.Estado;
+                if (linea.StartsWith("Grbl") && m.Desbloquear)
+                {
+                    m.Desbloquear = false;
+                    Enviar(m, "$X", false);
+                }
+                else if ((linea.StartsWith("ok") || linea.StartsWith("error:")) && m.Pendientes.Count > 0)
+                {
+                    if (m.Pendientes.Dequeue())
+                    {
+                        m.LineasHechas++;
+                    }
+                    if (m.Estado == "Run")
+                    {
+                        Siguiente(m);
+                    }
+                    Informar(m, m.Estado != EstadoAnterior);
+                }
             }
         }
 

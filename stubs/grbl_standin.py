@@ -4,7 +4,8 @@
 Opens a pseudo-terminal and links its slave end at the path it is given (e.g. /dev/ttyACM0), where
 SerialPort.GetPortNames() finds it. It answers each line with ok or error:N, a move only after a
 short time, keeps the position, acts at once on ?, ! (hold), ~ (resume) and Ctrl-X (reset, with
-the banner, and a lock until $X when it was moving), and prints each line it takes.
+the banner, and a lock until $X when it was moving). It prints each line it takes, each error it
+answers, and <hold>, <resume> and <reset> for !, ~ and Ctrl-X.
 
 Usage: grbl_standin.py /dev/ttyACM0 [seconds per move]
 Mono needs stubs/ptyioctl.so preloaded to open the pseudo-terminal.
@@ -81,6 +82,8 @@ class Grbl:
             self.log(line)
             answer = self.execute(line, generation)
             if answer and generation == self.generation:
+                if answer.startswith('error'):
+                    self.log(answer)
                 self.write(answer + '\r\n')
 
     def execute(self, line, generation):

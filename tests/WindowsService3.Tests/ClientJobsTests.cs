@@ -180,6 +180,7 @@ namespace WindowsService3.Tests
             string content;
             using (Client client = Linked())
             {
+                client.Ask("AddPoint}-1:1}190}50", "Response}AddPoint}");
                 Assert.Equal("Response}SetSaveSVGString}Ok", client.Ask("SetSaveSVGString}" + svg.Length + "}" + svg, "Response}"));
                 client.Send("SetSaveSVGString}11}<svg>");
                 Assert.Equal("Response}SetSaveSVGString}Ok", client.Ask("</svg>", "Response}"));
@@ -192,6 +193,7 @@ namespace WindowsService3.Tests
             {
                 client.Ask("SetLinkerInputPaths}120}" + ClientJobsTests.Example, "Response}SetLinkerInputPaths}Ok");
                 client.Send("InitSavedFile}" + content);
+                Assert.Equal("Response}AddPoint}-1:1}0}200;50", client.Expect("Response}AddPoint}"));
                 Assert.Equal(ExampleLinks, client.Expect("Response}GetLinkerResults}"));
             }
             File.Delete(file);
