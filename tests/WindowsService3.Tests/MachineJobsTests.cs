@@ -211,7 +211,7 @@ namespace WindowsService3.Tests
                 Thread.Sleep(100);
             }
             Assert.Equal(listed, client.Seen.Last().Contains(name));
-            return listed ? Convert.ToInt32(Regex.Match(client.Seen.Last(), @"(\d)," + name).Groups[1].Value) : -1;
+            return listed ? Slot(client, name) : -1;
         }
     }
 }
