@@ -68,11 +68,14 @@ namespace WindowsService3
         }
         public int AddUser(string ClientNr)
         {
-            Users.Add(new ClienteWeb(ClientNr, true, Mensajes.Count, this));
-            Mensajes.Add(new OutgoingMsg(0, "Usuario Conectado: " + ClientNr + " " + DateTime.Now.ToShortTimeString()));
-            Mensajes.Add(new OutgoingMsg(2, "Id} " + (Users.Count - 1), Users.Count - 1));
-            Mensajes.Add(new OutgoingMsg(0, "Configuracion" + DefaultConfig));
-            return Users.Count - 1;
+            lock (Mensajes)//los clientes y las máquinas escriben desde sus propios hilos
+            {
+                Users.Add(new ClienteWeb(ClientNr, true, Mensajes.Count, this));
+                Mensajes.Add(new OutgoingMsg(0, "Usuario Conectado: " + ClientNr + " " + DateTime.Now.ToShortTimeString()));
+                Mensajes.Add(new OutgoingMsg(2, "Id} " + (Users.Count - 1), Users.Count - 1));
+                Mensajes.Add(new OutgoingMsg(0, "Configuracion" + DefaultConfig));
+                return Users.Count - 1;
+            }
         }
         public string GetConfigString()
         {
@@ -104,6 +107,10 @@ namespace WindowsService3
         {
             SlotsMaquinas[slot] = false;
         }
+        public void FreeUser(int UsrId)
+        {
+            Users[UsrId].Online = false;
+        }
         public string getMsg(int UsrId)
         {
             try
@@ -129,8 +136,8 @@ namespace WindowsService3
         }
         public int TimeCostFromPath(int UsrId, string Speed)
         {
-            Users[UsrId].linker.ContornoInicial.GenerarCodigoG(Convert.ToDouble(Speed));
-            return Users[UsrId].linker.ContornoInicial.GetTimeCostFromPath(Convert.ToDouble(Speed), Users[UsrId].linker.ContornoInicial.Scale);
+            Users[UsrId].linker.ContornoInicial.GenerarCodigoG(Convert.ToDouble(Speed, CultureInfo.InvariantCulture));
+            return Users[UsrId].linker.ContornoInicial.GetTimeCostFromPath(Convert.ToDouble(Speed, CultureInfo.InvariantCulture), Users[UsrId].linker.ContornoInicial.Scale);
         }
         public bool GetUnionConsistancy(int UsrId)
         {
@@ -138,13 +145,18 @@ namespace WindowsService3
         }
         public void NewMsg(int TypeOfMessage, string Contents)
         {
-            if(TypeOfMessage!=2)
-                Mensajes.Add(new OutgoingMsg(TypeOfMessage, Contents));
+            lock (Mensajes)
+            {
+                if(TypeOfMessage!=2)
+                    Mensajes.Add(new OutgoingMsg(TypeOfMessage, Contents));
+            }
         }
         public void NewMsg(int TypeOfMessage, string Contents, int User)
         {
-
-            Mensajes.Add(new OutgoingMsg(TypeOfMessage, Contents, User));
+            lock (Mensajes)
+            {
+                Mensajes.Add(new OutgoingMsg(TypeOfMessage, Contents, User));
+            }
         }
         public void SetMsgReception(int UsrId, int TypeOfMessage, bool Opt)
         {
@@ -210,7 +222,11 @@ namespace WindowsService3
         }
         public void SendETA(int MachineSlot, int Step, double Speed)
         {
-            int UserId = Users.FindIndex(x => (x.MensajesARecibir[10 + MachineSlot]) == true);
+            int UserId = Users.FindIndex(x => x.Online && (x.MensajesARecibir[10 + MachineSlot]) == true);
+            if (UserId == -1)
+            {
+                return;
+            }
             TimeSpan t = TimeSpan.FromSeconds(Users[UserId].linker.ContornoInicial.GetETAFromPath(Step, Speed, Users[UserId].linker.ContornoInicial.Scale));
             string answer = t.ToString(@"hh\:mm\:ss")+"s";
             NewMsg(2, "Response}ETA}"+ answer, UserId);

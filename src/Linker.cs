@@ -208,7 +208,7 @@ namespace WindowsService3
                 for (int j = 0; j < Cam.Vertices.Count; j++)
                 {
                     double newDist = p2pDist(PuntoOrigen, Cam.Vertices[j]);
-                    if (Distancia == -1)
+                    if (Distancia == -1 && TestearUnion(PuntoOrigen, Cam.Vertices[j], Cam))
                     {
                         Distancia = newDist;
                         CaminoCercano = i;

@@ -192,12 +192,13 @@ namespace WindowsService3
         }
 
         /// <summary>
-        /// Remaining seconds starting 30 points before the given step; indexes that fall outside
-        /// the list are swallowed by the empty catch, so early steps just count from the start.
+        /// Remaining seconds starting 30 points before the given step, the first leg from the point
+        /// before that one; indexes that fall outside the list are swallowed by the empty catch, so
+        /// early steps just count from the start.
         /// </summary>
         public int GetETAFromPath(int Step, double Speed, double Scale) {
             double tiempo = 0;
-            PuntoXY puntoInicial = Vertices[PuntoInicialChild];
+            PuntoXY puntoInicial = PuntosInternosUnidos.ElementAtOrDefault(Step - 31) ?? Vertices[PuntoInicialChild];
             for (int i = (Step - 30); i < PuntosInternosUnidos.Count; i++)
             {
                 try
@@ -213,7 +214,7 @@ namespace WindowsService3
         /* METODOS PARA CALCULO DE UNIONES LOCALES*/
         public void PrintUniones()
         {
-            PrintUniones(UnionesInternas);
+            PrintUniones(UnionesInternas, true);
         }
 
         /// <summary>
@@ -669,7 +670,7 @@ namespace WindowsService3
             PuntoXY LastPoint = new PuntoXY(0, 0);
             // Fixed preamble followed by the feed rate, e.g. 350 becomes "G1 F350" and 120.5
             // becomes "G1 F120.5".
-            string CodigoGenerado = "G17 G90 G21\nG94\nG92 X0 Y0 Z0\nG54\nT08\nG00 S0 M03\nZ.24\nG1 F" + Speed.ToString("0.##") + "\n";
+            string CodigoGenerado = "G17 G90 G21\nG94\nG92 X0 Y0 Z0\nG54\nT08\nG00 S0 M03\nZ.24\nG1 F" + Speed.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + "\n";
             startSpeed = Speed;
             for (int i = 0; i < PuntosInternosUnidos.Count; i++)
             {

@@ -9,6 +9,7 @@ using System.Diagnostics;
 using System.Text.RegularExpressions;
 using WebSockets.Common;
 using System.Security.Cryptography;
+using System.Globalization;
 
 
 namespace WindowsService3
@@ -31,16 +32,16 @@ namespace WindowsService3
         {
             Stop = false;
             gateway = new Gateway();
+            parent = P;
             SckListenThread = new Thread(Listen);
             SckListenThread.Start();
-            parent = P;
         }
 
 
 
         public void Listen()
         {
-            TcpListener serverSocket = new TcpListener(IPAddress.Any, 1980);
+            TcpListener serverSocket = new TcpListener(IPAddress.Loopback, 1980);
             
             TcpClient clientSocket = null;
             int counter = 0;
@@ -67,6 +68,7 @@ namespace WindowsService3
                 }
 
             }
+            serverSocket.Stop();
             handleClinet.StopConnections();
             return;
 
@@ -103,9 +105,9 @@ namespace WindowsService3
             this.clientSocket_a = inClientSocket;
             this.clNo = clineNo;
 
+            parent = p;
             Thread ctThread = new Thread(() => doChat(clientSocket_a));
             ctThread.Start();
-            parent = p;
         }
 
         private void doChat(TcpClient clientSocket)
@@ -204,9 +206,13 @@ namespace WindowsService3
 
                             if (stream.DataAvailable)
                             {
-                                msg = System.Text.Encoding.ASCII.GetString(reader.Read(stream).DecodedPayload);
+                                msg = System.Text.Encoding.UTF8.GetString(reader.Read(stream).DecodedPayload);
                             
                                 InterpretarMensaje(UsrId, msg);
+                            }
+                            else if (clientSocket.Client.Poll(0, SelectMode.SelectRead) && clientSocket.Client.Available == 0)//el cliente cerró la conexión
+                            {
+                                break;
                             }
                             else
                             {
@@ -218,6 +224,7 @@ namespace WindowsService3
                     }
                     catch (Exception)
                     {
+                        gateway.FreeUser(UsrId);
                         clientSocket.Close();
                         return;
                     }
@@ -225,6 +232,7 @@ namespace WindowsService3
                 }
             }
             catch { }
+            gateway.FreeUser(UsrId);
 
 
             try
@@ -288,6 +296,7 @@ namespace WindowsService3
                 {
                     
                     gateway.NewMsg(2, "Response}Sobra!"+(Mensaje.Length-MsgReceivingLeft).ToString() , UsrId);
+                    MsgReceivingLeft = 0;
                 }
                 return;
             }
@@ -375,7 +384,7 @@ namespace WindowsService3
                     }
                     int MachineNum = Convert.ToInt32(Command);//slot n°
                     gateway.SetMsgReception(UsrId, 10 + MachineNum, ReceiveMachineStatus);
-                    gateway.NewMsg(2, "Response}ReceiveResponse}" + 10 + MachineNum + "}"+ReceiveMachineStatus.ToString()+"}Ok", UsrId);
+                    gateway.NewMsg(2, "Response}ReceiveResponse}" + (10 + MachineNum) + "}"+ReceiveMachineStatus.ToString()+"}Ok", UsrId);
                     break;
                 case "LoadGRBLBuffer":
                     string MachStr;
@@ -481,7 +490,7 @@ namespace WindowsService3
                     }
                     else
                     {
-                        gateway.NewMsg(2, "Response}SetLinkerInput}No: " + SetLinkerInputPathsMsgLength.ToString() + " " + SetLinkerInputPathsStr.Length.ToString() + " " + SetLinkerInputPathsStr, UsrId);
+                        gateway.NewMsg(2, "Response}SetLinkerInputPaths}No: " + SetLinkerInputPathsMsgLength.ToString() + " " + SetLinkerInputPathsStr.Length.ToString() + " " + SetLinkerInputPathsStr, UsrId);
                     }
                     break;
 
@@ -508,7 +517,7 @@ namespace WindowsService3
                 case "StartFromPath":
                     string StartFromPath_MachNum = Mensaje.Split('}')[1];
                     string PathNameXXXX = Mensaje.Split('}')[2];
-                    string gcodestring = gateway.GetGCodeString(UsrId, Convert.ToDouble(PathNameXXXX));
+                    string gcodestring = gateway.GetGCodeString(UsrId, Convert.ToDouble(PathNameXXXX, CultureInfo.InvariantCulture));
 
                     try
                     {
@@ -549,24 +558,25 @@ namespace WindowsService3
                     gateway.NewMsg(2, "Response}PauseWork}" + "Ok", UsrId);
                     break;
                 case "StopWork":
+                    bool Detenida = false;
                     try
                     {
                         Machine = Convert.ToInt32(Mensaje.Split('}')[1]);
-                        parent.MachCmd(Machine, "Stop");
+                        Detenida = parent.MachCmd(Machine, "Stop");
                     }
                     catch
                     {
                     }
-                    gateway.NewMsg(2, "Response}StopWork}" + "Ok", UsrId);
+                    gateway.NewMsg(2, Detenida ? "Response}StopWork}" + "Ok" : "Error}StopWork", UsrId);
                     break;
                 case "ChangeSpeed":
                     Machine = Convert.ToInt32(Mensaje.Split('}')[1]);
-                    double TargetSpeed = Convert.ToDouble(Mensaje.Split('}')[2]);
+                    double TargetSpeed = Convert.ToDouble(Mensaje.Split('}')[2], CultureInfo.InvariantCulture);
                     parent.ChangeSpeed(Machine, TargetSpeed);
                     break;
                 case "JogX":
                     Machine = Convert.ToInt32(Mensaje.Split('}')[1]);
-                    double x = Convert.ToDouble(Mensaje.Split('}')[2]);
+                    double x = Convert.ToDouble(Mensaje.Split('}')[2], CultureInfo.InvariantCulture);
                     if(parent.Jog(Machine, x, 0))
                     {
                         gateway.NewMsg(2, "Response}JogX}" + "Ok", UsrId);
@@ -578,7 +588,7 @@ namespace WindowsService3
                     break;
                 case "JogY":
                     Machine = Convert.ToInt32(Mensaje.Split('}')[1]);
-                    double y = Convert.ToDouble(Mensaje.Split('}')[2]);
+                    double y = Convert.ToDouble(Mensaje.Split('}')[2], CultureInfo.InvariantCulture);
                     if (parent.Jog(Machine, 0, y))
                     {
                         gateway.NewMsg(2, "Response}JogY}" + "Ok", UsrId);
@@ -592,7 +602,7 @@ namespace WindowsService3
                 case "SetLinkerOriginPoint":
                     string OriginPoint = Mensaje.Split('}')[1];
                     gateway.SetLinkerNewOriginPoint(UsrId,OriginPoint);
-                    gateway.NewMsg(2, "Response}SetLinkerScale}" +"Ok");
+                    gateway.NewMsg(2, "Response}SetLinkerOriginPoint}" +"Ok", UsrId);
                     break;
               
 
@@ -610,7 +620,7 @@ namespace WindowsService3
                     }
                     catch
                     {
-
+                        gateway.NewMsg(2, "Error}SetLinkerScale", UsrId);
                     }
                     break;
                 case "GetDefaultConfig":

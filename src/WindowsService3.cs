@@ -250,7 +250,7 @@ namespace WindowsService3
             }
             catch
             {
-                //Ningún cliente sigue esta máquina, o no tiene un camino cargado
+                //El cliente que sigue esta máquina no tiene un camino cargado
             }
         }
 
@@ -292,13 +292,17 @@ namespace WindowsService3
             }
         }
 
-        public void MachCmd(int Slot, string Cmd)
+        /// <summary>
+        /// False when the slot holds no machine or the stop could not be written to it.
+        /// </summary>
+        public bool MachCmd(int Slot, string Cmd)
         {
             Maquina m = Obtener(Slot);
             if (m == null)
             {
-                return;
+                return false;
             }
+            bool Enviado = true;
             lock (m.Lock)
             {
                 switch (Cmd)
@@ -331,11 +335,12 @@ namespace WindowsService3
                         m.Pendientes.Clear();
                         m.NuevaVelocidad = null;
                         m.Desbloquear = true;
-                        Escribir(m, "\x18");
+                        Enviado = Escribir(m, "\x18");
                         break;
                 }
                 Informar(m, true);
             }
+            return Enviado;
         }
 
         public void SetMachineStartSpeed(int Slot, string Speed)
@@ -343,7 +348,7 @@ namespace WindowsService3
             Maquina m = Obtener(Slot);
             if (m != null)
             {
-                m.Velocidad = Convert.ToDouble(Speed);
+                m.Velocidad = Convert.ToDouble(Speed, CultureInfo.InvariantCulture);
             }
         }
 

@@ -27,12 +27,17 @@ namespace WindowsService3.Tests
         public static Client Linked()
         {
             Client client = new Client();
-            client.Ask("SetLinkerInput}120}" + Example, "Response}SetLinkerInput}Ok");
+            Assert.Equal(ExampleLinks, Link(client, Example));
+            return client;
+        }
+
+        static string Link(Client client, string input)
+        {
+            client.Ask("SetLinkerInput}" + input.Length + "}" + input, "Response}SetLinkerInput}Ok");
             for (int i = 0; i < 50 && client.Ask("GetLinkerProgress}", "Response}GetLinkerProgress}") != "Response}GetLinkerProgress}100"; i++)
             {
             }
-            Assert.Equal(ExampleLinks, client.Ask("GetLinkerResults}", "Response}GetLinkerResults}"));
-            return client;
+            return client.Ask("GetLinkerResults}", "Response}GetLinkerResults}");
         }
 
         [Fact]
@@ -42,6 +47,9 @@ namespace WindowsService3.Tests
             {
                 Assert.Contains(client.Seen, m => m.StartsWith("Usuario Conectado: "));
                 Assert.Contains(client.Seen, m => m.StartsWith("Id} "));
+                // The port listens on this machine's loopback address alone.
+                Assert.Equal(new[] { "0100007F:07BC" }, File.ReadAllLines("/proc/net/tcp").Select(l => l.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+                    .Where(f => f[1].EndsWith(":07BC") && f[3] == "0A").Select(f => f[1]));
                 Assert.Equal("Configuracion" + client.Ask("GetDefaultConfig}", "Response}GetDefaultConfig}").Substring(26), client.Seen.First(m => m.StartsWith("Configuracion")));
             }
         }
@@ -88,6 +96,9 @@ namespace WindowsService3.Tests
             {
                 Assert.Equal("Response}CheckUnionConsistancy}True", client.Ask("CheckUnionConsistancy}", "Response}CheckUnionConsistancy}"));
                 Assert.Equal("Response}GetTimeCostFromPath}00:03:16s", client.Ask("GetTimeCostFromPath}350", "Response}GetTimeCostFromPath}"));
+                Assert.Equal("Response}GetTimeCostFromPath}00:06:31s", client.Ask("GetTimeCostFromPath}175.5", "Response}GetTimeCostFromPath}"));
+                // The nearest vertex lies behind an edge of its own outline: the link goes to the nearest one it reaches.
+                Assert.Equal("Response}GetLinkerResults}-1:0:50,-1,100,0;", Link(client, "50,-1,(50,10,100,10,100,0,0,0,0,10,[])"));
             }
         }
 
@@ -106,6 +117,7 @@ namespace WindowsService3.Tests
                 Assert.Equal("Response}SetLinkerInput}No: 5 7 1,1,(0)", client.Ask("SetLinkerInput}5}1,1,(0)", "Response}"));
                 client.Send("SetLinkerInput}130}" + Example);
                 Assert.Equal("Response}Sobra!5", client.Ask("123456789012345", "Response}"));
+                Assert.Equal("Response}ECHO}x", client.Ask("ECHO}x", "Response}"));
             }
         }
 
@@ -117,7 +129,7 @@ namespace WindowsService3.Tests
                 Assert.Equal("Response}SetLinkerOrigin}Ok", client.Ask("SetLinkerOrigin}1.5;2", "Response}"));
                 Assert.Equal("Response}SetLinkerScale}Ok}2}2", client.Ask("SetLinkerScale}2", "Response}"));
                 Assert.Equal("Response}GetTimeCostFromPath}00:06:32s", client.Ask("GetTimeCostFromPath}350", "Response}"));
-                client.Send("SetLinkerOriginPoint}7;8");
+                client.Ask("SetLinkerOriginPoint}7;8", "Response}SetLinkerOriginPoint}Ok");
                 Assert.StartsWith("Response}GetLinkerResults}-1:0:7,8,0,0;", client.Ask("GetLinkerResults}", "Response}"));
             }
         }
@@ -182,12 +194,12 @@ namespace WindowsService3.Tests
             {
                 client.Ask("AddPoint}-1:1}190}50", "Response}AddPoint}");
                 Assert.Equal("Response}SetSaveSVGString}Ok", client.Ask("SetSaveSVGString}" + svg.Length + "}" + svg, "Response}"));
-                client.Send("SetSaveSVGString}11}<svg>");
+                client.Send("SetSaveSVGString}12}<svg>ñ");
                 Assert.Equal("Response}SetSaveSVGString}Ok", client.Ask("</svg>", "Response}"));
                 Assert.Equal("Response}SaveFile}Ok", client.Ask("SaveFile}" + file + "}extra", "Response}"));
                 content = Decrypt(File.ReadAllText(file));
             }
-            Assert.Equal("<svg></svg>", content.Substring(0, content.IndexOf('\n')));
+            Assert.Equal("<svg>ñ</svg>", content.Substring(0, content.IndexOf('\n')));
             Assert.EndsWith("||\nextra", content);
             using (Client client = new Client())
             {

@@ -89,11 +89,11 @@ namespace WindowsService3.Tests
             {
                 int slot = Slot(client, "/dev/ttyACM1");
                 service.Other.Clear();
-                Assert.Equal("Response}StartFromPath}Ok", client.Ask("StartFromPath}" + slot + "}350", "Response}StartFromPath}"));
+                Assert.Equal("Response}StartFromPath}Ok", client.Ask("StartFromPath}" + slot + "}350.5", "Response}StartFromPath}"));
                 Assert.Equal("Error}StartFromPath}Busy", client.Ask("StartFromPath}" + slot + "}350", "Error}"));
                 Assert.Equal("Error}StartFromPath}No machine in slot 7", client.Ask("StartFromPath}7}350", "Error}"));
                 service.Other.WaitFor(lines => lines.Count > 9 && lines.Last() == "X0 Y0");
-                Assert.Equal(new[] { "G17 G90 G21", "G94", "G92 X0 Y0 Z0", "G54", "T08", "G00 S0 M03", "Z.24", "G1 F350", "X-5 Y5" }, service.Other.Lines.Take(9));
+                Assert.Equal(new[] { "G17 G90 G21", "G94", "G92 X0 Y0 Z0", "G54", "T08", "G00 S0 M03", "Z.24", "G1 F350.5", "X-5 Y5" }, service.Other.Lines.Take(9));
                 Assert.DoesNotContain(service.Other.Lines, l => l.StartsWith("error"));
                 WaitIdle(client, slot);
             }
@@ -128,12 +128,14 @@ namespace WindowsService3.Tests
                 int slot = Slot(client, "Laser");
                 Start(client, slot, service.Laser);
                 Assert.Equal("Response}StopWork}Ok", client.Ask("StopWork}" + slot, "Response}StopWork}"));
+                Assert.Equal("Error}StopWork", client.Ask("StopWork}7", "Error}"));
+                Assert.Equal("Error}StopWork", client.Ask("StopWork}x", "Error}"));
                 service.Laser.WaitFor(lines => lines.Contains("$X"));
                 Assert.Contains(slot + ",Laser,Idle;", client.Ask("GetMachineList}", "Response}GetMachineList}"));
-                Assert.Equal("Response}JogX}Ok", client.Ask("JogX}" + slot + "}5", "Response}JogX}"));
+                Assert.Equal("Response}JogX}Ok", client.Ask("JogX}" + slot + "}0.5", "Response}JogX}"));
                 Assert.Equal("Response}JogY}Ok", client.Ask("JogY}" + slot + "}-2.5", "Response}JogY}"));
                 service.Laser.WaitFor(lines => lines.Count(l => l.StartsWith("$J=")) == 2);
-                Assert.Matches(@"^\$J=G91 X5 Y0 F\d+$", service.Laser.Lines.First(l => l.StartsWith("$J=G91 X5")));
+                Assert.Matches(@"^\$J=G91 X0.5 Y0 F\d+$", service.Laser.Lines.First(l => l.StartsWith("$J=G91 X0.5")));
                 Assert.Contains("$J=G91 X0 Y-2.5 F", service.Laser.Lines.Last());
                 Assert.DoesNotContain(service.Laser.Lines, l => l.StartsWith("error"));
                 Assert.True(service.Laser.Lines.Count(l => l.StartsWith("X")) < 20);
@@ -148,11 +150,11 @@ namespace WindowsService3.Tests
                 int slot = Slot(client, "/dev/ttyACM1");
                 Start(client, slot, service.Other);
                 Assert.Equal("Response}JogY}Busy", client.Ask("JogY}" + slot + "}1", "Response}JogY}"));
-                client.Send("ChangeSpeed}" + slot + "}500");
+                client.Send("ChangeSpeed}" + slot + "}500.5");
                 service.Other.WaitFor(lines => lines.Count == 22);
-                int feed = service.Other.Lines.IndexOf("F500");
+                int feed = service.Other.Lines.IndexOf("F500.5");
                 Assert.InRange(feed, 4, 20);
-                Assert.Equal(Job.Split('\n'), service.Other.Lines.Where(l => l != "F500"));
+                Assert.Equal(Job.Split('\n'), service.Other.Lines.Where(l => l != "F500.5"));
                 WaitIdle(client, slot);
             }
         }
@@ -160,15 +162,24 @@ namespace WindowsService3.Tests
         [Fact]
         public void MachineStatusAndEtaGoOnlyToTheClientsThatAsk()
         {
+            int slot;
+            using (Client gone = new Client())
+            {
+                // It follows the machine, then leaves with nothing queued for it.
+                slot = Slot(gone, "/dev/ttyACM1");
+                gone.Ask("ReceiveMachineStatus}" + slot + "}true", "Response}ReceiveResponse}");
+                gone.Ask("ReceiveDebug}false", "Response}ReceiveDebug}");
+                gone.Ask("ReceiveBroadcast}false", "Response}ReceiveBroadcast}");
+            }
+            Thread.Sleep(1000);
             using (Client follower = ClientJobsTests.Linked())
             using (Client other = new Client())
             {
-                int slot = Slot(follower, "/dev/ttyACM1");
-                Assert.Equal("Response}ReceiveResponse}10" + slot + "}True}Ok", follower.Ask("ReceiveMachineStatus}" + slot + "}true", "Response}ReceiveResponse}"));
+                Assert.Equal("Response}ReceiveResponse}" + (10 + slot) + "}True}Ok", follower.Ask("ReceiveMachineStatus}" + slot + "}true", "Response}ReceiveResponse}"));
                 follower.Ask("StartFromPath}" + slot + "}350", "Response}StartFromPath}Ok");
-                Assert.Matches(@"^Response\}ETA\}\d\d:\d\d:\d\ds$", follower.Expect("Response}ETA}"));
+                int run = follower.Seen.FindIndex(m => m.StartsWith("MachineStatus}" + slot + "}Run}0}"));
+                Assert.Matches(@"^Response\}ETA\}\d\d:\d\d:\d\ds$", follower.Seen[run + 1]);
                 follower.Expect("MachineStatus}" + slot + "}Idle}");
-                Assert.Contains(follower.Seen, m => m.StartsWith("MachineStatus}" + slot + "}Run}0}"));
                 Assert.Null(other.Next("MachineStatus}", 500));
                 Assert.DoesNotContain(other.Seen, m => m.StartsWith("Response}ETA}"));
             }

@@ -15,7 +15,8 @@ namespace WindowsService3.Tests
 {
     /// <summary>
     /// Two stand-in GRBL machines (/dev/ttyACM0, saved as "Laser", and /dev/ttyACM1) and the service
-    /// started by mono-service as the README says, from a folder of its own.
+    /// started by mono-service as the README says, from a folder of its own, under a culture that
+    /// writes a decimal comma.
     /// </summary>
     public class ServiceFixture : IDisposable
     {
@@ -42,6 +43,7 @@ namespace WindowsService3.Tests
                 WorkingDirectory = Folder,
             };
             info.EnvironmentVariables["LD_PRELOAD"] = IOPath.Combine(Root, "stubs/ptyioctl.so");
+            info.EnvironmentVariables["LANG"] = "es_ES.UTF-8";
             service = Process.Start(info);
             for (int i = 0; i < 100; i++)
             {
@@ -181,7 +183,7 @@ namespace WindowsService3.Tests
 
         public void Send(string text)
         {
-            socket.SendAsync(new ArraySegment<byte>(Encoding.ASCII.GetBytes(text)), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
+            socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(text)), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
         }
 
         /// <summary>The next message that starts with the prefix, skipping the others; null if none comes in time.</summary>
