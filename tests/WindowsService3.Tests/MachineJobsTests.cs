@@ -178,6 +178,7 @@ namespace WindowsService3.Tests
                 Assert.Equal("Response}ReceiveResponse}" + (10 + slot) + "}True}Ok", follower.Ask("ReceiveMachineStatus}" + slot + "}true", "Response}ReceiveResponse}"));
                 follower.Ask("StartFromPath}" + slot + "}350", "Response}StartFromPath}Ok");
                 int run = follower.Seen.FindIndex(m => m.StartsWith("MachineStatus}" + slot + "}Run}0}"));
+                Assert.NotEqual(-1, run);
                 Assert.Matches(@"^Response\}ETA\}\d\d:\d\d:\d\ds$", follower.Seen[run + 1]);
                 follower.Expect("MachineStatus}" + slot + "}Idle}");
                 Assert.Null(other.Next("MachineStatus}", 500));
