@@ -81,7 +81,7 @@ namespace WindowsService3
 
     public class handleClinet
     {
-        TcpClient clientSocket_a;
+        TcpClient clientSocket;
         string clNo;
         static bool stopper;
         Gateway gateway;
@@ -102,24 +102,22 @@ namespace WindowsService3
         {
             this.gateway = gatewayCl;
             stopper = false;
-            this.clientSocket_a = inClientSocket;
+            this.clientSocket = inClientSocket;
             this.clNo = clineNo;
 
             parent = p;
-            Thread ctThread = new Thread(() => doChat(clientSocket_a));
+            Thread ctThread = new Thread(() => doChat(clientSocket));
             ctThread.Start();
         }
 
         private void doChat(TcpClient clientSocket)
         {
-            int requestCount = 0;
             Byte[] bytesFrom = new Byte[10000000];
 
             
 
             String dataFromClient = null;
 
-            requestCount = 0;
             var stream = clientSocket.GetStream();
 
             int WSHandShakeTimeOut = 1000;
@@ -128,7 +126,6 @@ namespace WindowsService3
             {
                 try
                 {
-                    requestCount = requestCount + 1;
                     if (stream.DataAvailable)
                     {
 
@@ -193,7 +190,6 @@ namespace WindowsService3
                 {
                     try
                     {
-                        requestCount += 1;
 
                         string outgoing = gateway.getMsg(UsrId);
                         if (outgoing != null)
@@ -254,7 +250,7 @@ namespace WindowsService3
         public void InterpretarMensaje(int UsrId, string Mensaje)
         {
 
-            string Command =  "";
+            string Argumento =  "";
 
             /* Cosas para espera secuencial de más de un paquete enviado */
             if (MsgReceivingLeft != 0)
@@ -303,7 +299,7 @@ namespace WindowsService3
 
             if (Mensaje.Split('}').Length > 1)
             {
-                Command = Mensaje.Split('}')[1];
+                Argumento = Mensaje.Split('}')[1];
             }
             switch (Mensaje.Split('}')[0])
             {
@@ -316,17 +312,17 @@ namespace WindowsService3
                     gateway.NewMsg(2, "Response}ECHO}" + Mensaje.Substring(Mensaje.IndexOf('}') + 1), UsrId);
                     break;
                 case "ReceiveDebug":
-                    if (Command == "true")
+                    if (Argumento == "true")
                     {
                         gateway.SetMsgReception(UsrId, 0, true);
                         gateway.NewMsg(2, "Response}ReceiveDebug}Debug Console Enabled", UsrId);
                     }
-                    else if (Command == "false")
+                    else if (Argumento == "false")
                     {
                         gateway.SetMsgReception(UsrId, 0, false);
                         gateway.NewMsg(2, "Response}ReceiveDebug}Debug Console Disabled", UsrId);
                     }
-                    else if (Command == "")
+                    else if (Argumento == "")
                     {
                         gateway.NewMsg(2, "Response}ReceiveDebug}" + gateway.GetMsgReception(UsrId, 0).ToString(), UsrId);
                     }
@@ -336,17 +332,17 @@ namespace WindowsService3
                     }
                     break;
                 case "ReceiveBroadcast":
-                    if (Command == "true")
+                    if (Argumento == "true")
                     {
                         gateway.SetMsgReception(UsrId, 1, true);
                         gateway.NewMsg(2, "Response}ReceiveBroadcast}Broadcast Enabled", UsrId);
                     }
-                    else if (Command == "false")
+                    else if (Argumento == "false")
                     {
                         gateway.SetMsgReception(UsrId, 1, false);
                         gateway.NewMsg(2, "Response}ReceiveBroadcast}Broadcast Disabled", UsrId);
                     }
-                    else if (Command == "")
+                    else if (Argumento == "")
                     {
                         gateway.NewMsg(2, "Response}ReceiveBroadcast}" + gateway.GetMsgReception(UsrId, 1).ToString(), UsrId);
                     }
@@ -356,17 +352,17 @@ namespace WindowsService3
                     }
                     break;
                 case "ReceiveResponse":
-                    if (Command == "true")
+                    if (Argumento == "true")
                     {
                         gateway.SetMsgReception(UsrId, 2, true);
                         gateway.NewMsg(2, "Response}ReceiveResponse}Response Enabled", UsrId);
                     }
-                    else if (Command == "false")
+                    else if (Argumento == "false")
                     {
                         gateway.SetMsgReception(UsrId, 2, false);
                         gateway.NewMsg(2, "Response}ReceiveResponse}Response Disabled", UsrId);
                     }
-                    else if (Command == "")
+                    else if (Argumento == "")
                     {
                         gateway.NewMsg(2, "Response}ReceiveResponse}" + gateway.GetMsgReception(UsrId, 2).ToString(), UsrId);
                     }
@@ -382,7 +378,7 @@ namespace WindowsService3
                     {
                         ReceiveMachineStatus = true;
                     }
-                    int MachineNum = Convert.ToInt32(Command);//slot n°
+                    int MachineNum = Convert.ToInt32(Argumento);//slot n°
                     gateway.SetMsgReception(UsrId, 10 + MachineNum, ReceiveMachineStatus);
                     gateway.NewMsg(2, "Response}ReceiveResponse}" + (10 + MachineNum) + "}"+ReceiveMachineStatus.ToString()+"}Ok", UsrId);
                     break;
@@ -406,7 +402,7 @@ namespace WindowsService3
                         break;
                     }
 
-                    if (Machine < 10)
+                    if (Machine < gateway.SlotsMaquinas.Length)
                     {
                         if (parent.IsMachineReadyToReceive(Machine) == "Ok")
                         {
@@ -507,17 +503,17 @@ namespace WindowsService3
                     break;
 
                 case "GetTimeCostFromPath":
-                    string PathNameX = Mensaje.Split('}')[1];
-                    TimeSpan GetTimeCostFromPath = TimeSpan.FromSeconds(gateway.TimeCostFromPath(UsrId, PathNameX));
-                    string ResultString = GetTimeCostFromPath.ToString(@"hh\:mm\:ss")+"s";
+                    string Speed = Mensaje.Split('}')[1];
+                    TimeSpan TimeCost = TimeSpan.FromSeconds(gateway.TimeCostFromPath(UsrId, Speed));
+                    string ResultString = TimeCost.ToString(@"hh\:mm\:ss")+"s";
 
                     gateway.NewMsg(2, "Response}GetTimeCostFromPath}" + ResultString, UsrId);
 
                     break;
                 case "StartFromPath":
                     string StartFromPath_MachNum = Mensaje.Split('}')[1];
-                    string PathNameXXXX = Mensaje.Split('}')[2];
-                    string gcodestring = gateway.GetGCodeString(UsrId, Convert.ToDouble(PathNameXXXX, CultureInfo.InvariantCulture));
+                    string StartSpeed = Mensaje.Split('}')[2];
+                    string gcodestring = gateway.GetGCodeString(UsrId, Convert.ToDouble(StartSpeed, CultureInfo.InvariantCulture));
 
                     try
                     {
@@ -529,13 +525,13 @@ namespace WindowsService3
                         break;
                     }
 
-                    if (Machine < 10)
+                    if (Machine < gateway.SlotsMaquinas.Length)
                     {
                         if (parent.IsMachineReadyToReceive(Machine) == "Ok")
                         {
                             if (parent.LoadGcodeBuffer(Machine, gcodestring))
                             {
-                                parent.SetMachineStartSpeed(Machine, PathNameXXXX);
+                                parent.SetMachineStartSpeed(Machine, StartSpeed);
                                 parent.MachCmd(Machine, "Start");
                                 gateway.NewMsg(2, "Response}StartFromPath}" + "Ok", UsrId);
 
