@@ -92,7 +92,7 @@ namespace WindowsService3
         public int AddMachine()
         {
             int slot = 0;
-            for (; slot < 10; slot++)
+            for (; slot < SlotsMaquinas.Length; slot++)
             {
                 if (!SlotsMaquinas[slot])
                 {
