@@ -137,11 +137,11 @@ namespace WindowsService3
         }
         public bool SetSavedInput(int UsrId, string[] savedInput)
         {
-            string SVG = savedInput[1].Trim();
-            if (SVG != "")
+            string PuntosGuardados = savedInput[1].Trim();
+            if (PuntosGuardados != "")
             {
-                string[] AgregarUniones = SVG.Split(';');
-                foreach (string s in AgregarUniones)
+                string[] PuntosAAgregar = PuntosGuardados.Split(';');
+                foreach (string s in PuntosAAgregar)
                 {
                     if (s != "")
                     {
@@ -247,7 +247,7 @@ namespace WindowsService3
 
             //Loop hasta conectar todos, por cada cual, buscar todos, para-buscar historial, para-buscar origen
             int UltCaminoUnido = CaminoCercano;
-            int loops = 0;
+            int PuntoUltCaminoUnido = 0;
             int Pendientes = Libres.Count;
             for (int i = 0; i < Pendientes; i++)
             {
@@ -269,7 +269,7 @@ namespace WindowsService3
                                     Distancia = newDistance;
                                     CaminoCercano = Libres[l];
                                     PuntoCercano = k;
-                                    loops = j;
+                                    PuntoUltCaminoUnido = j;
                                 }
                             }
                         }
@@ -312,7 +312,7 @@ namespace WindowsService3
 
                 //Buscar sólo en el Historial (ya cerradas las uniones internas)
                 double newDist = -1;
-                int CaminoCercano4 = -1;
+                int PuntoContornoCercano = -1;
                 int PuntoCercano4 = -1;
                 if (Contorno.Vertices.Count > 1)
                 {
@@ -327,7 +327,7 @@ namespace WindowsService3
                                 if (TestearUnion(vert, Contorno.Vertices[k], Contorno))
                                 {
                                     newDist = newDistance;
-                                    CaminoCercano4 = k;
+                                    PuntoContornoCercano = k;
                                     PuntoCercano4 = j;
                                 }
                             }
@@ -367,13 +367,13 @@ namespace WindowsService3
                 }
                 else if (DistRe != -1)//cambiar origen de unión
                 {
-                    Contorno.UnionesInternas.Add(new Union(UltCaminoUnido, loops, CaminoCercano, PuntoCercano));
+                    Contorno.UnionesInternas.Add(new Union(UltCaminoUnido, PuntoUltCaminoUnido, CaminoCercano, PuntoCercano));
                     UltCaminoUnido = CaminoCercano;
 
                 }
                 else//usar origen inicial
                 {
-                    Contorno.UnionesInternas.Add(new Union(-1, CaminoCercano4, CaminoCercano, PuntoCercano4));
+                    Contorno.UnionesInternas.Add(new Union(-1, PuntoContornoCercano, CaminoCercano, PuntoCercano4));
                 }
 
                 Libres.RemoveAll(p => p == CaminoCercano);
@@ -431,8 +431,8 @@ namespace WindowsService3
                         }
                     }
                     parentGW.NewMsg(0, "Ok: " + CommonParrents);
-                    string Pathss = CommonParrents.Substring(CommonParrents.IndexOf(':') + 1);
-                    return ContornoInicial.NuevaUnionManual(Pathss, Splitted1, Splitted2);
+                    string NuevaBase = CommonParrents.Substring(CommonParrents.IndexOf(':') + 1);
+                    return ContornoInicial.NuevaUnionManual(NuevaBase, Splitted1, Splitted2);
 
                 }
 
