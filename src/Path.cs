@@ -34,7 +34,7 @@ namespace WindowsService3
         {
             // Only this constructor records the parent outline; outlines built by the other
             // constructors keep parent as null.
-            this.parent = parentPath; ;
+            this.parent = parentPath;
             parentGW = parent;
             Children = new List<Path>();
             Vertices = new List<PuntoXY>();
@@ -145,14 +145,14 @@ namespace WindowsService3
             String CoordenadasHijos = CadenaEntrada.Substring(IndiceInicialHijos).Trim(new char[] { '[', ']' });
 
             //Se guardan los vertices
-            String[] CObj = CoordenadasVertices.Split(new char[] { ',' });
+            String[] Coordenadas = CoordenadasVertices.Split(new char[] { ',' });
             // Coordinates are read as X,Y pairs, so an odd count throws when the Y of the last
             // pair is read.
-            for (int i = 0; i < CObj.Length; i += 2)
+            for (int i = 0; i < Coordenadas.Length; i += 2)
             {
                 // Invariant culture keeps '.' as the decimal mark, whatever locale the service
                 // runs under.
-                PuntoXY p = new PuntoXY(double.Parse(CObj[i], System.Globalization.CultureInfo.InvariantCulture), double.Parse(CObj[i + 1], System.Globalization.CultureInfo.InvariantCulture));
+                PuntoXY p = new PuntoXY(double.Parse(Coordenadas[i], System.Globalization.CultureInfo.InvariantCulture), double.Parse(Coordenadas[i + 1], System.Globalization.CultureInfo.InvariantCulture));
                 Vertices.Add(p);
             }
 
@@ -167,8 +167,7 @@ namespace WindowsService3
                 (?(Level)(?!))        # zero-width negative lookahead assertion
                 \)                    # Match )", RegexOptions.IgnorePatternWhitespace);
 
-            var enviroment = CoordenadasHijos;
-            foreach (Match regexResult in pathPattern.Matches(enviroment))
+            foreach (Match regexResult in pathPattern.Matches(CoordenadasHijos))
             {
                 // Trim removes every parenthesis at both ends, not just one, and the appended
                 // comma gives the child's vertex text the extra character its parser drops before
@@ -219,7 +218,7 @@ namespace WindowsService3
 
         /// <summary>
         /// Despite the name this only recurses into the children that the links end in and sends
-        /// nothing itself; the three-argument overload is the one that emits each link.
+        /// nothing itself; the two-argument overload is the one that emits each link.
         /// </summary>
         public void PrintUniones(List<Union> Uniones)
         {
@@ -329,10 +328,7 @@ namespace WindowsService3
                     // ordered by start point.
                     List<Union> OrdenadasTemp = UnionesInternas.OrderBy(o => o.PathInicial).ThenBy(o => o.PuntoInicial).ToList();
 
-                    int cantidadEnOrigen = OrdenadasTemp.Where(o => o.PathInicial == -1).Count();
                     List<Union> OrdenIntermedio = new List<Union>();
-
-                    int cantOrdenadas = OrdenadasTemp.Count;
 
 
 
@@ -437,9 +433,9 @@ namespace WindowsService3
                                 /* INICIO de para el camino que esta uniendo*/
                                 List<Union> UnionesInternasLimpias = Children[OrigenInterior].UnionesInternas.Where(o => o.PathInicial == -1).ToList();
                                 List<Union> UnionesInternasBien = UnionesInternasLimpias.Where(o => !(o.PuntoInicial == -1)).ToList();
-                                List<Union> UnionesInternasOrtogonales = UnionesInternasBien.OrderBy(o => o.PathInicial).ThenBy(o => o.PuntoInicial).ToList();
-                                int cantInternosEnCamino = UnionesInternasOrtogonales.Where(o => o.PuntoInicial == PuntoUniendoActual).ToList().Count;
-                                int NumeroCaposicionEntre = UnionesInternasOrtogonales.FindIndex(o => o.PuntoInicial == PuntoUniendoActual);
+                                List<Union> UnionesInternasOrdenadas = UnionesInternasBien.OrderBy(o => o.PathInicial).ThenBy(o => o.PuntoInicial).ToList();
+                                int cantInternosEnCamino = UnionesInternasOrdenadas.Where(o => o.PuntoInicial == PuntoUniendoActual).ToList().Count;
+                                int PrimeraUnionEnPunto = UnionesInternasOrdenadas.FindIndex(o => o.PuntoInicial == PuntoUniendoActual);
 
                                 // A child with its own children whose start vertex is reached
                                 // first adds its nested route, then comes back to the same vertex.
@@ -457,7 +453,7 @@ namespace WindowsService3
                                     // The index into the nested outline's sorted links is shifted
                                     // by one, matching its entry link sitting at the front of that
                                     // sort.
-                                    List<PuntoXY> PuntosGenerados = Children[OrigenInterior].UnirPuntosInternos(NumeroCaposicionEntre + indiceSubcaminos + 1);
+                                    List<PuntoXY> PuntosGenerados = Children[OrigenInterior].UnirPuntosInternos(PrimeraUnionEnPunto + indiceSubcaminos + 1);
                                     for (int i2 = 0; i2 < PuntosGenerados.Count; i2++)
                                     {
                                         PuntosInternosUnidos.Add(PuntosGenerados[i2]);
