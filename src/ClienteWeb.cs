@@ -78,12 +78,7 @@ namespace WindowsService3
         public string getLinkerResults()
         {
             linker.ContornoInicial.BorrarUnionesFinalesAcumuladas();
-            List<PuntoXY> Points = linker.ContornoInicial.UnirPuntosInternos(0);
-            string ptString = "";
-            for (int i = 0; i < Points.Count; i++)
-            {
-                ptString += Points[i].Cadena() + ";";
-            }
+            linker.ContornoInicial.UnirPuntosInternos(0);
             return linker.getResults();
         }
         public string getSaveString(string DatosExtra)
@@ -126,10 +121,10 @@ namespace WindowsService3
         }
         public void SaveFile(string filename)
         {
-            string fileContent = filename.Substring(0, filename.IndexOf('}'));
+            string NombreArchivo = filename.Substring(0, filename.IndexOf('}'));
             string DatosExtra = filename.Substring(filename.IndexOf('}') + 1);
             string content = getSaveString(DatosExtra);
-            System.IO.File.WriteAllText(fileContent, EncDec.Encrypt(content, "ENCRYPTION_PASSWORD_PLACEHOLDER"));
+            System.IO.File.WriteAllText(NombreArchivo, EncDec.Encrypt(content, "ENCRYPTION_PASSWORD_PLACEHOLDER"));
 
 
 
